@@ -80,7 +80,7 @@ namespace BlocklyAts
 
         public void Elapse()
         {
-            if (DrSW_Opn1 == (bool)true)
+            if (DrSW_Opn1 == true)
             {
                 _f.CancelTimer("CLt1", false);
                 _c.SetLegacySound(C.Int(87), -10000);
@@ -89,20 +89,20 @@ namespace BlocklyAts
                 DROFF1 = true;
                 _c.SetLegacySound(C.Int(83), 1);
             }
-            else if (DrSW_Opn1 == (bool)false)
+            else if (DrSW_Opn1 == false)
             {
                 // DRON1 is still false here until the "CLt1" timer started on key 8 sets it back
                 // to true. During that 5 s, sound 87 plays.
                 DROFF1 = false;
                 _c.SetLegacySound(C.Int(83), -10000);
-                if (DROFF1 == (bool)false && DRON1 == (bool)false)
+                if (DROFF1 == false && DRON1 == false)
                 {
                     _c.SetLegacySound(C.Int(87), 1);
                 }
             }
-            if (UBcut == (bool)false)
+            if (UBcut == false)
             {
-                if (DROFF1 == (bool)true)
+                if (DROFF1 == true)
                 {
                     _c.SetLegacySound(C.Int(33), -10000);
                     _c.SetLegacySoundLV(C.Int(32), C.Dbl(100));
@@ -123,7 +123,7 @@ namespace BlocklyAts
             if (_c.LegacyDoorState)
             {
                 _c.SetHandle(1, C.Int(0));
-                if (ATSR == (bool)true)
+                if (ATSR == true)
                 {
                     _c.SetLegacySound(C.Int(O_ann), -10000);
                 }
@@ -136,7 +136,7 @@ namespace BlocklyAts
             {
                 _c.SetLegacySound(C.Int(O_ann), -10000);
             }
-            if (DRON1 == (bool)true && !_c.LegacyDoorState)
+            if (DRON1 == true && !_c.LegacyDoorState)
             {
                 _c.SetPanel(C.Int(101), C.Int(1));
                 _c.SetLegacySound(C.Int(31), 1);
@@ -146,7 +146,7 @@ namespace BlocklyAts
                 _c.SetPanel(C.Int(101), C.Int(0));
                 _c.SetLegacySound(C.Int(31), -10000);
             }
-            if (!(DRON1 == (bool)true))
+            if (!(DRON1 == true))
             {
                 _c.SetPanel(C.Int(197), C.Int(1));
             }
@@ -154,7 +154,7 @@ namespace BlocklyAts
             {
                 _c.SetPanel(C.Int(197), C.Int(0));
             }
-            if (POR == (bool)false)
+            if (POR == false)
             {
                 _c.SetPanel(C.Int(199), C.Int(0));
                 // Hysteresis keeps the limiter from chattering. With POR_v 60, power is cut above
@@ -166,7 +166,7 @@ namespace BlocklyAts
             }
             // Speed can cross the limit in the same tick that POR gets set. So the cut-off and
             // lamp 199 apply at once rather than one tick later.
-            if (POR == (bool)true)
+            if (POR == true)
             {
                 _c.SetHandle(1, C.Int(0));
                 _c.SetPanel(C.Int(199), C.Int(1));
@@ -175,7 +175,7 @@ namespace BlocklyAts
                     POR = false;
                 }
             }
-            if (Mbzr == (bool)true)
+            if (Mbzr == true)
             {
                 _c.SetLegacySoundLV(C.Int(99), C.Dbl(100));
             }
@@ -185,7 +185,7 @@ namespace BlocklyAts
             }
             // Key 2 sets JS, and sound 98 then plays until the 5 s "JS" timer clears it. While JS
             // is false, SetTimer is called again on every tick.
-            if (JS == (bool)false)
+            if (JS == false)
             {
                 _f.SetTimer("JS", C.Int(5000), C.Bool(false));
             }
@@ -197,7 +197,7 @@ namespace BlocklyAts
             // applies brakes, and lamps 11 and 12 keep whatever state they last had.
             if (!(_f.GetConfig("POR", "0", null) == 2))
             {
-                if (ATScheck2 == (bool)true)
+                if (ATScheck2 == true)
                 {
                     ATSR = true;
                 }
@@ -215,7 +215,7 @@ namespace BlocklyAts
                     _c.SetLegacySound(C.Int(0), -10000);
                     _c.SetPanel(C.Int(12), C.Int(0));
                 }
-                if (!ATSR == (bool)true || section0 == (bool)true)
+                if (!ATSR == true || section0 == true)
                 {
                     _c.SetPanel(C.Int(11), C.Int(1));
                 }
@@ -224,7 +224,7 @@ namespace BlocklyAts
                     _c.SetPanel(C.Int(11), C.Int(0));
                 }
             }
-            if (DROFF1 == (bool)true)
+            if (DROFF1 == true)
             {
                 _c.SetPanel(C.Int(196), C.Int(1));
             }
@@ -244,7 +244,7 @@ namespace BlocklyAts
             {
                 _c.SetPanel(C.Int(195), C.Int(0));
             }
-            if (KTstop == (bool)true)
+            if (KTstop == true)
             {
                 _c.SetPanel(C.Int(200), C.Int(1));
             }
@@ -288,11 +288,11 @@ namespace BlocklyAts
             // Key 7 opens only while the doors are shut. Key 8 closes only after an open (DROFF1)
             // and before the close delay runs out. KeyState is read in place of _pkey, so any key
             // press while 7 or 8 is held does the same.
-            if (DROFF1 == (bool)false && _c.KeyState[C.Int(7)])
+            if (DROFF1 == false && _c.KeyState[C.Int(7)])
             {
                 DrSW_Opn1 = true;
             }
-            else if (DRON1 == (bool)false && DROFF1 == (bool)true && _c.KeyState[C.Int(8)])
+            else if (DRON1 == false && DROFF1 == true && _c.KeyState[C.Int(8)])
             {
                 DrSW_Opn1 = false;
                 _f.SetTimer("CLt1", C.Int(5000), C.Bool(false));
