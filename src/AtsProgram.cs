@@ -50,15 +50,15 @@ namespace BlocklyAts
             POR = false;
             JS = false;
             UBcut = false;
-            // Before the check, POR speeds are stored on disk as an index: 0 gives 100, 1 and any
-            // unknown value give 60, and 2 gives 40. Config value 2 also turns off the whole ATS
-            // block in Elapse.
             KTstop = false;
             O_ann = false;
             ATScheck1 = false;
             ATScheck2 = false;
             ATSR = true;
             section0 = false;
+            // POR speeds are stored in POR.ini as an index: 0 gives 100, 1 and any
+            // unknown value give 60, and 2 gives 40. Config value 2 also turns off the whole ATS
+            // block in Elapse.
             _f.LoadConfig("POR.ini");
             if (_f.GetConfig("POR", "0", null) == 0)
             {
